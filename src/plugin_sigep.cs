@@ -99,6 +99,7 @@ namespace plugins
             // they also apply to every later HTTP connection made by the host process.
             System.Net.ServicePointManager.Expect100Continue = false;
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             // The client certificate is attached only for https URLs. Over http the request is
             // sent without it.
             if (url.StartsWith("https")) servico.ClientCertificates.Add(certificado);
@@ -112,9 +113,6 @@ namespace plugins
                                 "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">");
             retorno = retorno.Replace("</EnviarLoteRpsSincronoResposta>",
                                 "</EnviarLoteRpsResposta>");
-            // A reply that is not well-formed XML throws here, outside the try. It reaches the
-            // caller as an exception instead of the E99 reply built in the catch.
-            doc.LoadXml(retorno);
 
 
             try
@@ -284,6 +282,7 @@ namespace plugins
             servico.Url = url;
             System.Net.ServicePointManager.Expect100Continue = false;
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             if (url.StartsWith("https")) servico.ClientCertificates.Add(certificado);
             string retorno = servico.consultarNfseRps(st);
 
@@ -308,7 +307,7 @@ namespace plugins
             bytes = new byte[stream.Length];
             stream.Read(bytes, 0, (int)stream.Length);
             resposta = System.Text.Encoding.UTF8.GetString(bytes);
-            Log.WriteLine("RESPOSTA convertida\r\n" + retorno);
+            Log.WriteLine("RESPOSTA convertida\r\n" + resposta);
 
 
         }
@@ -370,6 +369,7 @@ namespace plugins
             servico.Url = url;
             System.Net.ServicePointManager.Expect100Continue = false;
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             if (url.StartsWith("https")) servico.ClientCertificates.Add(certificado);
             string retorno = servico.cancelarNfse(st);
 
@@ -427,6 +427,7 @@ namespace plugins
             servico.Url = url;
             System.Net.ServicePointManager.Expect100Continue = false;
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             if (url.StartsWith("https")) servico.ClientCertificates.Add(certificado);
             string retorno = servico.consultarLoteRps(st);
 
@@ -608,7 +609,7 @@ namespace plugins
                 if (torigt.IdentificacaoTomador != null)
                 {
                     //INFORMAÇÃO IE TOMADOR
-                    string InscrEstTomador = FunGenericas.BuscaCampoComplementoRps(envio, "InscricaoEstadualTomador", infrps.IdentificacaoRps.Numero, infrps.IdentificacaoRps.Serie, infrps.IdentificacaoRps.Tipo);
+                    string InscrEstTomador = BuscaCampoComplementoRps(envio, "InscricaoEstadualTomador", infrps.IdentificacaoRps.Numero, infrps.IdentificacaoRps.Serie, infrps.IdentificacaoRps.Tipo);
 
                     ttom.IdentificacaoTomador = new tcIdentificacaoTomador();
                     if (!String.IsNullOrEmpty(InscrEstTomador))
@@ -1408,27 +1409,27 @@ namespace plugins
                     valoresDest.ValorServicos = valoresOrig.ValorServicos;
                     valoresDest.ValorDeducoesSpecified = valoresOrig.ValorDeducoesSpecified;
                     valoresDest.ValorDeducoes = valoresOrig.ValorDeducoes;
-                    valoresDest.ValorPisSpecified = valoresDest.ValorPisSpecified;
-                    valoresDest.ValorPis = valoresDest.ValorPis;
-                    valoresDest.ValorCofinsSpecified = valoresDest.ValorCofinsSpecified;
-                    valoresDest.ValorCofins = valoresDest.ValorCofins;
-                    valoresDest.ValorInssSpecified = valoresDest.ValorInssSpecified;
-                    valoresDest.ValorInss = valoresDest.ValorInss;
-                    valoresDest.ValorIrSpecified = valoresDest.ValorIrSpecified;
-                    valoresDest.ValorIr = valoresDest.ValorIr;
-                    valoresDest.ValorCsllSpecified = valoresDest.ValorCsllSpecified;
-                    valoresDest.ValorCsll = valoresDest.ValorCsll;
-                    valoresDest.OutrasRetencoesSpecified = valoresDest.OutrasRetencoesSpecified;
-                    valoresDest.OutrasRetencoes = valoresDest.OutrasRetencoes;
-                    valoresDest.ValorIssSpecified = valoresDest.ValorIssSpecified;
-                    valoresDest.ValorIss = valoresDest.ValorIss;
+                    valoresDest.ValorPisSpecified = valoresOrig.ValorPisSpecified;
+                    valoresDest.ValorPis = valoresOrig.ValorPis;
+                    valoresDest.ValorCofinsSpecified = valoresOrig.ValorCofinsSpecified;
+                    valoresDest.ValorCofins = valoresOrig.ValorCofins;
+                    valoresDest.ValorInssSpecified = valoresOrig.ValorInssSpecified;
+                    valoresDest.ValorInss = valoresOrig.ValorInss;
+                    valoresDest.ValorIrSpecified = valoresOrig.ValorIrSpecified;
+                    valoresDest.ValorIr = valoresOrig.ValorIr;
+                    valoresDest.ValorCsllSpecified = valoresOrig.ValorCsllSpecified;
+                    valoresDest.ValorCsll = valoresOrig.ValorCsll;
+                    valoresDest.OutrasRetencoesSpecified = valoresOrig.OutrasRetencoesSpecified;
+                    valoresDest.OutrasRetencoes = valoresOrig.OutrasRetencoes;
+                    valoresDest.ValorIssSpecified = valoresOrig.ValorIssSpecified;
+                    valoresDest.ValorIss = valoresOrig.ValorIss;
 
-                    valoresDest.AliquotaSpecified = valoresDest.AliquotaSpecified;
-                    valoresDest.Aliquota = valoresDest.Aliquota;
-                    valoresDest.DescontoIncondicionadoSpecified = valoresDest.DescontoIncondicionadoSpecified;
-                    valoresDest.DescontoIncondicionado = valoresDest.DescontoIncondicionado;
-                    valoresDest.DescontoCondicionadoSpecified = valoresDest.DescontoCondicionadoSpecified;
-                    valoresDest.DescontoCondicionado = valoresDest.DescontoCondicionado;
+                    valoresDest.AliquotaSpecified = valoresOrig.AliquotaSpecified;
+                    valoresDest.Aliquota = valoresOrig.Aliquota;
+                    valoresDest.DescontoIncondicionadoSpecified = valoresOrig.DescontoIncondicionadoSpecified;
+                    valoresDest.DescontoIncondicionado = valoresOrig.DescontoIncondicionado;
+                    valoresDest.DescontoCondicionadoSpecified = valoresOrig.DescontoCondicionadoSpecified;
+                    valoresDest.DescontoCondicionado = valoresOrig.DescontoCondicionado;
 
                 }
                 // A ValorIssRetido of 0 becomes 2. Any other value goes through Convert.ToSByte,
@@ -1443,9 +1444,9 @@ namespace plugins
                 servicoDest.ResponsavelRetencao = servicoDest.ResponsavelRetencao;
                 servicoDest.ItemListaServico = servicoOrig.ItemListaServico;
                 servicoDest.CodigoCnaeSpecified = servicoOrig.CodigoCnaeSpecified;
-                // The CNAE string is turned back into Int16, which drops leading zeros: "006201"
-                // gives 6201. A value above 32767 throws OverflowException.
-                servicoDest.CodigoCnae = Convert.ToInt16(servicoOrig.CodigoCnae);
+                // The CNAE string is turned back into Int32, which drops leading zeros: "006201"
+                // gives 6201.
+                servicoDest.CodigoCnae = Convert.ToInt32(servicoOrig.CodigoCnae);
                 servicoDest.CodigoTributacaoMunicipio = servicoOrig.CodigoTributacaoMunicipio;
                 servicoDest.Discriminacao = servicoOrig.Discriminacao;
                 servicoDest.CodigoMunicipio = servicoOrig.CodigoMunicipio;

@@ -1432,9 +1432,8 @@ namespace plugins
                     valoresDest.DescontoCondicionado = valoresOrig.DescontoCondicionado;
 
                 }
-                // A ValorIssRetido of 0 becomes 2. Any other value goes through Convert.ToSByte,
-                // which throws OverflowException outside the sbyte range.
-                servicoDest.IssRetido = Convert.ToSByte(servicoOrig.Valores.ValorIssRetido);
+                // A non-zero ValorIssRetido (the retained amount) becomes 1, and 0 becomes 2.
+                servicoDest.IssRetido = Convert.ToSByte(servicoOrig.Valores.ValorIssRetido != 0);
                 if (servicoDest.IssRetido == 0)
                 {
                     servicoDest.IssRetido = 2;

@@ -176,6 +176,27 @@ public class OperacoesServidorTests : IClassFixture<ServidorSigep>
     }
 
     [Fact]
+    public void ConsultarNfseRps_de_nota_com_iss_retido_traz_IssRetido_1()
+    {
+        string rps = NovoRps();
+        nfsetipos.BeltaroEnviarLoteRpsEnvio lote = Lote(rps);
+        nfsetipos.tcDadosServico servico = lote.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico;
+        servico.IssRetido = 1;
+        servico.Valores.ValorIss = 250;   // above the sbyte range
+        Envia(lote);
+
+        string resposta = "";
+        plugin.BeltaroConsultarNfseRps(Le<nfsetipos.BeltaroConsultarNfseRpsEnvio>(
+            "<BeltaroConsultarNfseRpsEnvio xmlns='http://www.abrasf.org.br/nfse.xsd'><ConsultarNfseRpsEnvio>" +
+            "<IdentificacaoRps><Numero>" + rps + "</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps>" +
+            "<Prestador><CpfCnpj><Cnpj>" + PRESTADOR + "</Cnpj></CpfCnpj></Prestador></ConsultarNfseRpsEnvio>" +
+            "<Credenciais><Usuario>usuario</Usuario><Senha>senha</Senha></Credenciais></BeltaroConsultarNfseRpsEnvio>"),
+            url, null, ref resposta);
+
+        Assert.Equal("1", Valor(resposta, "IssRetido"));
+    }
+
+    [Fact]
     public void ConsultarLoteRps_do_protocolo_enviado_traz_situacao_4_e_a_lista_de_notas()
     {
         string protocolo = Valor(Envia(Lote(NovoRps())), "Protocolo");

@@ -902,7 +902,7 @@ namespace plugins
                 if (codigo.Trim().Equals("")) codigo = "99";
                 if (mensagem.Trim().Equals("")) mensagem = "Não foi retornada mensagem de retorno!";
                 if (correcao.Trim().Equals("")) correcao = "Verficar erro encontrado!";
-                msgRetorno = msgRetorno + "<MensagemRetorno>\n<Codigo>" + codigo + "</Codigo>\n<Mensagem>" + mensagem + "</Mensagem>\n<Correcao>" + correcao + "</Correcao>\n</MensagemRetorno>\n";
+                msgRetorno = msgRetorno + "<MensagemRetorno>\n<Codigo>" + System.Security.SecurityElement.Escape(codigo) + "</Codigo>\n<Mensagem>" + System.Security.SecurityElement.Escape(mensagem) + "</Mensagem>\n<Correcao>" + System.Security.SecurityElement.Escape(correcao) + "</Correcao>\n</MensagemRetorno>\n";
             }
         }
 
@@ -1273,13 +1273,11 @@ namespace plugins
                 {
                     System.Xml.XmlNode t = listadeerros[i];
                     string codigo = "";
+                    dest.MensagemRetorno[i] = new nfsetipos.tcMensagemRetorno();
                     foreach (System.Xml.XmlNode n in t.ChildNodes)
                     {
                         if (n.LocalName.Equals("Codigo"))
                         {
-                            // The entry is created when Codigo is read, so Codigo must come before
-                            // Mensagem and Correcao inside each MensagemRetorno.
-                            dest.MensagemRetorno[i] = new nfsetipos.tcMensagemRetorno();
                             dest.MensagemRetorno[i].Codigo = n.InnerText;
                             codigo = n.InnerText;
                             if (codigo == "E178")
@@ -1301,10 +1299,10 @@ namespace plugins
                                 dest.MensagemRetorno[i].Correcao = n.InnerText;
                             }
                         }
-                        if (dest.MensagemRetorno[i].Codigo.Trim().Equals("")) dest.MensagemRetorno[i].Codigo = "99";
-                        if (dest.MensagemRetorno[i].Mensagem.Trim().Equals("")) dest.MensagemRetorno[i].Mensagem = "Não foi retornada Mensagem de retorno!";
-                        if (dest.MensagemRetorno[i].Correcao.Trim().Equals("")) dest.MensagemRetorno[i].Correcao = "Verficar mensagem de retorno!";
                     }
+                    if (String.IsNullOrWhiteSpace(dest.MensagemRetorno[i].Codigo)) dest.MensagemRetorno[i].Codigo = "99";
+                    if (String.IsNullOrWhiteSpace(dest.MensagemRetorno[i].Mensagem)) dest.MensagemRetorno[i].Mensagem = "Não foi retornada Mensagem de retorno!";
+                    if (String.IsNullOrWhiteSpace(dest.MensagemRetorno[i].Correcao)) dest.MensagemRetorno[i].Correcao = "Verficar mensagem de retorno!";
                 }
             }
         }
@@ -1337,9 +1335,10 @@ namespace plugins
             nfseDest.ValorCreditoSpecified = nfseOrig.ValorCreditoSpecified;
             // The provider address is copied only when both the service data and the address came
             // back.
-            if (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico != null && nfseOrig.EnderecoPrestadorServico != null)
+            if (nfseOrig.DeclaracaoPrestacaoServico != null && nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico != null && nfseOrig.EnderecoPrestadorServico != null)
             {
                 nfseDest.EnderecoPrestadorServico = new nfsetipos.tcEndereco();
+                nfseDest.EnderecoPrestadorServico.Endereco = nfseOrig.EnderecoPrestadorServico.Logradouro;
                 nfseDest.EnderecoPrestadorServico.Numero = nfseOrig.EnderecoPrestadorServico.Numero;
                 if (!string.IsNullOrEmpty(nfseOrig.EnderecoPrestadorServico.Complemento)) nfseDest.EnderecoPrestadorServico.Complemento = nfseOrig.EnderecoPrestadorServico.Complemento;
                 nfseDest.EnderecoPrestadorServico.Bairro = nfseOrig.EnderecoPrestadorServico.Bairro;
@@ -1349,7 +1348,7 @@ namespace plugins
                 nfseDest.EnderecoPrestadorServico.Cep = nfseOrig.EnderecoPrestadorServico.Cep;
             }
 
-            if (nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico != null)
+            if (nfseOrig.DeclaracaoPrestacaoServico != null && nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico != null)
             {
                 nfseDest.OrgaoGerador = new nfsetipos.tcIdentificacaoOrgaoGerador();
                 nfseDest.OrgaoGerador.CodigoMunicipio = nfseOrig.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico.CodigoMunicipio;
@@ -1468,7 +1467,7 @@ namespace plugins
                 infDest.Tomador = new nfsetipos.tcDadosTomador();
                 // The tomador identification is kept only when a non-empty CPF/CNPJ came back.
                 // Otherwise the tomador has only name, address and contact.
-                if (infOrig.Tomador.IdentificacaoTomador.CpfCnpj != null && infOrig.Tomador.IdentificacaoTomador.CpfCnpj.Item != "")
+                if (infOrig.Tomador.IdentificacaoTomador != null && infOrig.Tomador.IdentificacaoTomador.CpfCnpj != null && infOrig.Tomador.IdentificacaoTomador.CpfCnpj.Item != "")
                 {
                     infDest.Tomador.IdentificacaoTomador = new nfsetipos.tcIdentificacaoTomador();
                     infDest.Tomador.IdentificacaoTomador.CpfCnpj = new nfsetipos.tcCpfCnpj();
@@ -1481,13 +1480,14 @@ namespace plugins
                 if (infOrig.Tomador.Endereco != null)
                 {
                     infDest.Tomador.Endereco = new nfsetipos.tcEndereco();
+                    infDest.Tomador.Endereco.Endereco = infOrig.Tomador.Endereco.Logradouro;
                     infDest.Tomador.Endereco.Numero = infOrig.Tomador.Endereco.Numero;
                     infDest.Tomador.Endereco.Complemento = infOrig.Tomador.Endereco.Complemento;
                     infDest.Tomador.Endereco.Bairro = infOrig.Tomador.Endereco.Bairro;
                     infDest.Tomador.Endereco.CodigoMunicipioSpecified = infOrig.Tomador.Endereco.CodigoMunicipioSpecified;
                     infDest.Tomador.Endereco.CodigoMunicipio = infOrig.Tomador.Endereco.CodigoMunicipio;
                     infDest.Tomador.Endereco.Uf = infOrig.Tomador.Endereco.Uf;
-                    infDest.Tomador.Endereco.Cep = infOrig.Tomador.Endereco.Cep.ToString();
+                    infDest.Tomador.Endereco.Cep = infOrig.Tomador.Endereco.Cep;
 
                 }
                 if (infOrig.Tomador.Contato != null)

@@ -1,3 +1,4 @@
+using System.Linq;
 using nfsecomum;
 using plugins;
 using Xunit;
@@ -40,5 +41,23 @@ public class OperacoesLocaisTests
         plugin.BeltaroConsultarNfse(null, "http://127.0.0.1:1/", null, ref resposta);
         Assert.Contains("<MensagemRetorno><Codigo>", resposta);
         Assert.Contains("ConsultarNfseFaixa", resposta);
+    }
+
+    [Fact]
+    public void ConverteConsultarLoteRpsResposta_le_as_mensagens_do_xml_em_qualquer_ordem()
+    {
+        nfse_sigep.ConsultarLoteRpsResposta orig = new nfse_sigep.ConsultarLoteRpsResposta { Item = new nfse_sigep.tcMensagemRetorno[0] };
+        string xml = "<ConsultarLoteRpsResposta xmlns='http://www.abrasf.org.br/nfse.xsd'><ListaMensagemRetorno>" +
+                     "<MensagemRetorno><Mensagem>Lote em processamento</Mensagem><Codigo>E178</Codigo></MensagemRetorno>" +
+                     "<MensagemRetorno><Codigo>E20</Codigo></MensagemRetorno>" +
+                     "</ListaMensagemRetorno></ConsultarLoteRpsResposta>";
+
+        nfsetipos.ConsultarLoteRpsResposta resposta = new plugin_sigep().ConverteConsultarLoteRpsResposta(orig, xml);
+
+        Assert.Equal(2, resposta.Situacao);
+        nfsetipos.tcMensagemRetorno[] mensagens = ((nfsetipos.ListaMensagemRetorno)resposta.Item).MensagemRetorno;
+        Assert.Equal(new[] { "E178", "E20" }, mensagens.Select(m => m.Codigo));
+        Assert.Equal(new[] { "Lote em processamento", "Não foi retornada Mensagem de retorno!" }, mensagens.Select(m => m.Mensagem));
+        Assert.Equal("Verficar mensagem de retorno!", mensagens[0].Correcao);
     }
 }

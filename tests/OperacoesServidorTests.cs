@@ -100,6 +100,18 @@ public class OperacoesServidorTests : IClassFixture<ServidorSigep>
         return resposta;
     }
 
+    string ConsultaRps(string rps)
+    {
+        string resposta = "";
+        plugin.BeltaroConsultarNfseRps(Le<nfsetipos.BeltaroConsultarNfseRpsEnvio>(
+            "<BeltaroConsultarNfseRpsEnvio xmlns='http://www.abrasf.org.br/nfse.xsd'><ConsultarNfseRpsEnvio>" +
+            "<IdentificacaoRps><Numero>" + rps + "</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps>" +
+            "<Prestador><CpfCnpj><Cnpj>" + PRESTADOR + "</Cnpj></CpfCnpj></Prestador></ConsultarNfseRpsEnvio>" +
+            "<Credenciais><Usuario>usuario</Usuario><Senha>senha</Senha></Credenciais></BeltaroConsultarNfseRpsEnvio>"),
+            url, null, ref resposta);
+        return resposta;
+    }
+
     string ConsultaLote(string protocolo)
     {
         string resposta = "";
@@ -152,15 +164,7 @@ public class OperacoesServidorTests : IClassFixture<ServidorSigep>
         string rps = NovoRps();
         string numero = Valor(Envia(Lote(rps)), "NumeroLote");
 
-        string resposta = "";
-        plugin.BeltaroConsultarNfseRps(Le<nfsetipos.BeltaroConsultarNfseRpsEnvio>(
-            "<BeltaroConsultarNfseRpsEnvio xmlns='http://www.abrasf.org.br/nfse.xsd'><ConsultarNfseRpsEnvio>" +
-            "<IdentificacaoRps><Numero>" + rps + "</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps>" +
-            "<Prestador><CpfCnpj><Cnpj>" + PRESTADOR + "</Cnpj></CpfCnpj></Prestador></ConsultarNfseRpsEnvio>" +
-            "<Credenciais><Usuario>usuario</Usuario><Senha>senha</Senha></Credenciais></BeltaroConsultarNfseRpsEnvio>"),
-            url, null, ref resposta);
-
-        XElement inf = XDocument.Parse(resposta).Descendants(ns + "InfNfse").Single();
+        XElement inf = XDocument.Parse(ConsultaRps(rps)).Descendants(ns + "InfNfse").Single();
         Assert.Equal(numero, inf.Element(ns + "Numero").Value);
         Assert.Equal(9, inf.Element(ns + "CodigoVerificacao").Value.Length);
         Assert.Equal(900m, (decimal)inf.Element(ns + "ValoresNfse").Element(ns + "BaseCalculo"));
@@ -185,15 +189,23 @@ public class OperacoesServidorTests : IClassFixture<ServidorSigep>
         servico.Valores.ValorIss = 250;   // above the sbyte range
         Envia(lote);
 
-        string resposta = "";
-        plugin.BeltaroConsultarNfseRps(Le<nfsetipos.BeltaroConsultarNfseRpsEnvio>(
-            "<BeltaroConsultarNfseRpsEnvio xmlns='http://www.abrasf.org.br/nfse.xsd'><ConsultarNfseRpsEnvio>" +
-            "<IdentificacaoRps><Numero>" + rps + "</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps>" +
-            "<Prestador><CpfCnpj><Cnpj>" + PRESTADOR + "</Cnpj></CpfCnpj></Prestador></ConsultarNfseRpsEnvio>" +
-            "<Credenciais><Usuario>usuario</Usuario><Senha>senha</Senha></Credenciais></BeltaroConsultarNfseRpsEnvio>"),
-            url, null, ref resposta);
+        Assert.Equal("1", Valor(ConsultaRps(rps), "IssRetido"));
+    }
 
-        Assert.Equal("1", Valor(resposta, "IssRetido"));
+    [Fact]
+    public void ConsultarNfseRps_de_tomador_sem_identificacao_nem_cep()
+    {
+        string rps = NovoRps();
+        nfsetipos.BeltaroEnviarLoteRpsEnvio lote = Lote(rps);
+        nfsetipos.tcDadosTomador tomador = lote.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador;
+        tomador.IdentificacaoTomador = null;
+        tomador.Endereco.Cep = null;
+        Envia(lote);
+
+        XElement convertido = XDocument.Parse(ConsultaRps(rps)).Descendants(ns + "Tomador").Single();
+        Assert.Equal("Cliente de Teste", convertido.Element(ns + "RazaoSocial").Value);
+        Assert.Null(convertido.Element(ns + "IdentificacaoTomador"));
+        Assert.Null(convertido.Element(ns + "Endereco").Element(ns + "Cep"));
     }
 
     [Fact]

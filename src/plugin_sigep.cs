@@ -126,8 +126,6 @@ namespace plugins
 
                 //verificar se RESPOSTA DE MENSAGEM
                 System.Xml.XmlNodeList listademsgreturn = doc.GetElementsByTagName("MensagemRetorno", "*");
-                System.Xml.XmlNodeList listadecodigoret = doc.GetElementsByTagName("Codigo", "*");
-                System.Xml.XmlNodeList listademensgret = doc.GetElementsByTagName("Mensagem", "*");
 
                 // A CompNfse anywhere in the reply means the invoice was issued. Otherwise a
                 // MensagemRetorno list is turned into errors. When neither is present, resposta
@@ -457,8 +455,6 @@ namespace plugins
 
 
             tcInfRps rps = dest.Rps.InfDeclaracaoPrestacaoServico.Rps;
-            tcInfDeclaracaoPrestacaoServico inf = dest.Rps.InfDeclaracaoPrestacaoServico;
-            tcInfDeclaracaoPrestacaoServico tcinf = dest.Rps.InfDeclaracaoPrestacaoServico;
             tcDadosServico servico = dest.Rps.InfDeclaracaoPrestacaoServico.Servico;
             tcIdentificacaoPrestador prestador = dest.Rps.InfDeclaracaoPrestacaoServico.Prestador;
 
@@ -706,8 +702,6 @@ namespace plugins
 
 
                 tcInfRps rps = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;
-                tcInfDeclaracaoPrestacaoServico inf = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
-                tcInfDeclaracaoPrestacaoServico tcinf = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
                 tcDadosServico servico = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico;
                 tcIdentificacaoPrestador prestador = dest.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Prestador;
 
@@ -1092,8 +1086,6 @@ namespace plugins
 
             dest.Prestador.InscricaoMunicipal = orig.Prestador.InscricaoMunicipal;
 
-            dest.Prestador.InscricaoMunicipal = orig.Prestador.InscricaoMunicipal;
-
             dest.Faixa.NumeroNfseInicial = orig.Faixa.NumeroNfseInicial;
 
             return dest;
@@ -1261,7 +1253,6 @@ namespace plugins
         private void ConverteListaMensagemRetorno(string psXmlResp, nfsetipos.ListaMensagemRetorno dest, ref sbyte piSituacao)
         {
             XmlDocument docm = new XmlDocument();
-            docm = new XmlDocument();
             docm.LoadXml(psXmlResp);
             System.Xml.XmlNodeList listadeerros = docm.GetElementsByTagName("MensagemRetorno", "*");
 
@@ -1438,8 +1429,6 @@ namespace plugins
                     servicoDest.IssRetido = 2;
                 }
 
-                servicoDest.ResponsavelRetencaoSpecified = servicoDest.ResponsavelRetencaoSpecified;
-                servicoDest.ResponsavelRetencao = servicoDest.ResponsavelRetencao;
                 servicoDest.ItemListaServico = servicoOrig.ItemListaServico;
                 servicoDest.CodigoCnaeSpecified = servicoOrig.CodigoCnaeSpecified;
                 // The CNAE string is turned back into Int32, which drops leading zeros: "006201"

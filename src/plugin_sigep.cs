@@ -557,7 +557,7 @@ namespace plugins
             {
                 try
                 {
-                    int iCodZeros = (Convert.ToInt16(strComplemento) + Convert.ToInt16(sorig.CodigoCnae.ToString().Length));
+                    int iCodZeros = Convert.ToInt16(strComplemento) + sorig.CodigoCnae.ToString().Length;
                     servico.CodigoCnae = sorig.CodigoCnae.ToString().PadLeft(iCodZeros, '0');
                 }
                 catch (Exception ex)
@@ -916,18 +916,18 @@ namespace plugins
                 if (orig.ItemsElementName[i] == ItemsChoiceType3.NumeroLote)
                 {
                     dest.ItemsElementName[i] = nfsetipos.ItemsChoiceType3.NumeroLote;
-                    dest.Items[i] = (orig.Items[i]);
+                    dest.Items[i] = orig.Items[i];
                 }
 
                 if (orig.ItemsElementName[i] == ItemsChoiceType3.DataRecebimento)
                 {
                     dest.ItemsElementName[i] = nfsetipos.ItemsChoiceType3.DataRecebimento;
-                    dest.Items[i] = (orig.Items[i]);
+                    dest.Items[i] = orig.Items[i];
                 }
                 if (orig.ItemsElementName[i] == ItemsChoiceType3.Protocolo)
                 {
                     dest.ItemsElementName[i] = nfsetipos.ItemsChoiceType3.Protocolo;
-                    dest.Items[i] = (orig.Items[i]);
+                    dest.Items[i] = orig.Items[i];
                     // The protocol is also kept in the instance field.
                     this.protocolo = orig.Items[i].ToString();
                 }
